@@ -290,6 +290,7 @@ namespace MineTix
             // Total number of attempts. The loop stops after the first success, or once
             // RepeatCount reaches this value.
             int repeatCount = 3;
+            RepeatCount = 0;
             try
             {
                 // A failed attempt sleeps 500 ms before the loop test, even after the last
@@ -297,9 +298,6 @@ namespace MineTix
                 do
                 {
                     rVal = SendOne();
-                    // RepeatCount is never reset here. It keeps counting across calls to Send on
-                    // the same instance, which affects both the loop limit and the log level
-                    // below.
                     RepeatCount++;
                     if (!rVal)
                     {

@@ -142,6 +142,9 @@ namespace MineTix.Tests
             Assert.Equal(3, mail.RepeatCount);
             Assert.StartsWith(".Mail > SMTP (2)", mail.ErrMsg);
             Assert.Contains(System.Net.Mail.SmtpStatusCode.GeneralFailure.ToString(), mail.ErrMsg);
+            // The same instance counts its own three attempts again.
+            Assert.False(mail.Send());
+            Assert.Equal(3, mail.RepeatCount);
 
             var bad = new Mail { smtpServer = "127.0.0.1", smtpPort = FreePort(), smtpUser = "user@example.org", mailTo = "no address" };
             string formatError = Assert.Throws<FormatException>(() => new System.Net.Mail.MailAddress("no address")).Message;
