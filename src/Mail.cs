@@ -270,9 +270,11 @@ namespace MineTix
                 {
                     EventLog.CreateEventSource(logName, logName);
                 }
-                EventLog eventLog = new EventLog();
-                eventLog.Source = logName;
-                eventLog.WriteEntry(logMessage, logType);
+                using (EventLog eventLog = new EventLog())
+                {
+                    eventLog.Source = logName;
+                    eventLog.WriteEntry(logMessage, logType);
+                }
             }
             catch (Exception ex)
             {
@@ -408,8 +410,6 @@ namespace MineTix
                     }
                 }
                 smtpClient.Send(mailMsg);
-                smtpClient.Dispose();
-                mailMsg.Dispose();
                 return true;
             }
             catch (System.Net.Mail.SmtpException exS)
@@ -426,6 +426,11 @@ namespace MineTix
                 // retries it as well.
                 ErrMsg = ".Mail" + System.Environment.NewLine + System.Environment.NewLine + ex.Message;
                 return false;
+            }
+            finally
+            {
+                smtpClient.Dispose();
+                mailMsg.Dispose();
             }
         }
     }

@@ -136,12 +136,16 @@ namespace MineTix.Tests
         [Fact]
         public void FailuresAreRetriedThreeTimesOnEachSend()
         {
-            var mail = new Mail { smtpServer = "127.0.0.1", smtpPort = FreePort(), smtpUser = "user@example.org", mailTo = "a@example.org" };
+            string file = Path.GetTempFileName();
+            var mail = new Mail { smtpServer = "127.0.0.1", smtpPort = FreePort(), smtpUser = "user@example.org", mailTo = "a@example.org", Attachments = new[] { file } };
 
             Assert.False(mail.Send());
             Assert.Equal(3, mail.RepeatCount);
             Assert.StartsWith(".Mail > SMTP (2)", mail.ErrMsg);
             Assert.Contains(System.Net.Mail.SmtpStatusCode.GeneralFailure.ToString(), mail.ErrMsg);
+            // Failed attempts leave the attachment closed.
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Delete(file);
             // The same instance counts its own three attempts again.
             Assert.False(mail.Send());
             Assert.Equal(3, mail.RepeatCount);
