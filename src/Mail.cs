@@ -352,24 +352,21 @@ namespace MineTix
                     // Several addresses are separated by ';'. Empty pieces are skipped, so
                     // "a@x;;b@x;" adds two recipients. An invalid piece throws and ends this
                     // attempt with ErrMsg set.
-                    string[] theMail = mailTo.Split(';');
-                    foreach (var tM in theMail)
+                    foreach (var tM in mailTo.Split(';'))
                     {
                         if (!string.IsNullOrEmpty(tM)) mailMsg.To.Add(tM);
                     }
                 }
                 if (!string.IsNullOrEmpty(mailCC))
                 {
-                    string[] theMail = mailCC.Split(';');
-                    foreach (var tM in theMail)
+                    foreach (var tM in mailCC.Split(';'))
                     {
                         if (!string.IsNullOrEmpty(tM)) mailMsg.CC.Add(tM);
                     }
                 }
                 if (!string.IsNullOrEmpty(mailBCC))
                 {
-                    string[] theMail = mailBCC.Split(';');
-                    foreach (var tM in theMail)
+                    foreach (var tM in mailBCC.Split(';'))
                     {
                         if (!string.IsNullOrEmpty(tM)) mailMsg.Bcc.Add(tM);
                     }
@@ -414,10 +411,9 @@ namespace MineTix
             }
             catch (System.Net.Mail.SmtpException exS)
             {
-                System.Net.Mail.SmtpStatusCode sStatCode = exS.StatusCode;
                 // The status code name is placed before the message so that the warning entry
                 // written by Send shows both.
-                ErrMsg = ".Mail > SMTP (2)" + System.Environment.NewLine + System.Environment.NewLine + sStatCode.ToString() + System.Environment.NewLine + exS.Message;
+                ErrMsg = ".Mail > SMTP (2)" + System.Environment.NewLine + System.Environment.NewLine + exS.StatusCode + System.Environment.NewLine + exS.Message;
                 return false;
             }
             catch (Exception ex)
