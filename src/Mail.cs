@@ -253,16 +253,16 @@ namespace MineTix
         /// Writes one event log entry under the source "BRADATO-mail". Logging errors never
         /// propagate to the caller.
         /// </summary>
-        private void mylog(EventLogEntryType logType, params object[] parArr)
+        private void mylog(EventLogEntryType logType, params object[] parts)
         {
             try
             {
                 string logName = "BRADATO-mail";
                 string logMessage = "";
                 // Each argument goes on its own line. Null arguments become empty lines.
-                foreach (var pA in parArr)
+                foreach (var part in parts)
                 {
-                    logMessage = logMessage + pA + System.Environment.NewLine;
+                    logMessage = logMessage + part + System.Environment.NewLine;
                 }
                 // Creating an event source needs administrative rights. If that fails, the entry
                 // is only written to the console.
@@ -291,7 +291,7 @@ namespace MineTix
             bool rVal = false;
             // Total number of attempts. The loop stops after the first success, or once
             // RepeatCount reaches this value.
-            int repeatCount = 3;
+            int maxAttempts = 3;
             RepeatCount = 0;
             try
             {
@@ -305,11 +305,11 @@ namespace MineTix
                     {
                         System.Threading.Thread.Sleep(500);
                     }
-                } while (!rVal && RepeatCount <= repeatCount - 1);
+                } while (!rVal && RepeatCount <= maxAttempts - 1);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                mylog(EventLogEntryType.Error, ex1.Message, smtpServer, smtpUser, mailTo);
+                mylog(EventLogEntryType.Error, ex.Message, smtpServer, smtpUser, mailTo);
             }
             // A count of 1 means the first attempt succeeded. Any other count is logged as a
             // warning with the last ErrMsg, including a success on a retry.
@@ -352,23 +352,23 @@ namespace MineTix
                     // Several addresses are separated by ';'. Empty pieces are skipped, so
                     // "a@x;;b@x;" adds two recipients. An invalid piece throws and ends this
                     // attempt with ErrMsg set.
-                    foreach (var tM in mailTo.Split(';'))
+                    foreach (var address in mailTo.Split(';'))
                     {
-                        if (!string.IsNullOrEmpty(tM)) mailMsg.To.Add(tM);
+                        if (!string.IsNullOrEmpty(address)) mailMsg.To.Add(address);
                     }
                 }
                 if (!string.IsNullOrEmpty(mailCC))
                 {
-                    foreach (var tM in mailCC.Split(';'))
+                    foreach (var address in mailCC.Split(';'))
                     {
-                        if (!string.IsNullOrEmpty(tM)) mailMsg.CC.Add(tM);
+                        if (!string.IsNullOrEmpty(address)) mailMsg.CC.Add(address);
                     }
                 }
                 if (!string.IsNullOrEmpty(mailBCC))
                 {
-                    foreach (var tM in mailBCC.Split(';'))
+                    foreach (var address in mailBCC.Split(';'))
                     {
-                        if (!string.IsNullOrEmpty(tM)) mailMsg.Bcc.Add(tM);
+                        if (!string.IsNullOrEmpty(address)) mailMsg.Bcc.Add(address);
                     }
                 }
                 // The fallback is written back through the property, so mailFrom keeps the user
@@ -397,12 +397,12 @@ namespace MineTix
                 {
                     if (Attachments.Count() > 0)
                     {
-                        foreach (string at in Attachments)
+                        foreach (string path in Attachments)
                         {
                             // Paths that do not exist are skipped without error, so the mail still
                             // goes out without them.
-                            if (System.IO.File.Exists(at))
-                                mailMsg.Attachments.Add(new System.Net.Mail.Attachment(at));
+                            if (System.IO.File.Exists(path))
+                                mailMsg.Attachments.Add(new System.Net.Mail.Attachment(path));
                         }
                     }
                 }
